@@ -106,10 +106,11 @@ namespace CustomAction
 
             // The version counts as installed when HKLM\SOFTWARE\Microsoft\VisualStudio\<version>
             // exists, e.g. "9.0".
-            RegistryKey parentKey = lm.OpenSubKey(parentKeyName);
-
-            // key exists if installed
-            return parentKey != null;
+            using (RegistryKey parentKey = lm.OpenSubKey(parentKeyName))
+            {
+                // key exists if installed
+                return parentKey != null;
+            }
         }
 
 
