@@ -264,8 +264,9 @@ namespace CustomAction
 
         private void DeleteAddinXmlFile(IDictionary savedState)
         {
-            // Every exception is swallowed so that uninstall or rollback never fails over a
-            // leftover file. A failure on the 2005 file skips the 2008 one.
+            // A failure is logged, not thrown, so that uninstall or rollback never fails over a
+            // leftover file. Each file has its own try, so a failure on the 2005 file doesn't skip
+            // the 2008 one.
             try
             {
                 string strAddinXmlFilePath =
@@ -278,8 +279,15 @@ namespace CustomAction
                         File.Delete(strAddinXmlFilePath);
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                Context.LogMessage(e.Message);
+            }
 
-                strAddinXmlFilePath =
+            try
+            {
+                string strAddinXmlFilePath =
                     (string)savedState["VS2008AddinXmlFilePath"];
 
                 if (strAddinXmlFilePath != null)
@@ -290,8 +298,9 @@ namespace CustomAction
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Context.LogMessage(e.Message);
             }
         }
 
